@@ -727,6 +727,7 @@ namespace TsDivide
             // The writer must be attached before isTsFile and Start are used. Each file gets a new
             // writer whose name is the input file name placed in the output folder.
             reader.TsSender = wr;
+            reader.setDivideRule(DivideService, DividePcr, DivideTot);
             if (!reader.isTsFile)
             {
                 printLog("tsファイルではないので、分割実行できません。\r\n" + path, true);
@@ -1079,7 +1080,7 @@ namespace TsDivide
                 {
                     // Windowサイズが最小化の場合は、読み込んだ値をそのまま保存する
                     width = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "WindowWidth", 840, ini_path), MinimumSize.Width, MaximumSize.Width);
-                    height = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "WindowHeight", 200, ini_path), MinimumSize.Width, MaximumSize.Width);
+                    height = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "WindowHeight", 200, ini_path), MinimumSize.Height, MaximumSize.Height);
                     x = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "Location_X", 0, ini_path), 0, Screen.PrimaryScreen.WorkingArea.Width - Width);
                     y = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "Location_Y", 0, ini_path), 0, Screen.PrimaryScreen.WorkingArea.Height - Height);
                 }
