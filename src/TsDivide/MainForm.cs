@@ -925,7 +925,9 @@ namespace TsDivide
             timer1.Stop();
             if (reader != null)
             {
-                long file_size = reader.getFileLength();
+                // The reader has closed its file by now, so the size is taken from the file itself.
+                FileInfo divided = new FileInfo(divide_files[divide_index - 1]);
+                long file_size = divided.Exists ? divided.Length : 0;
                 reader.Stop();
                 // 分割したファイル数をチェックしてみる
                 // （ファイルサイズが小さい場合、分割したファイルがずれる場合があるため）
@@ -978,7 +980,9 @@ namespace TsDivide
             log_file = null;
             changeEnable(true);
             // 正常終了時はログを開く
-            if (tmp_file != null) Process.Start(tmp_file);
+            // (Mono's shell execute hands no document to a viewer, so on Unix the log goes to xdg-open.)
+            bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
+            if (tmp_file != null) Process.Start(unix ? "xdg-open" : tmp_file, unix ? "\"" + tmp_file + "\"" : "");
 
         }
 
