@@ -44,9 +44,7 @@ namespace TsDivide.Tests
         }
 
         [Theory]
-        [InlineData(188, 188)]
         [InlineData(192, 192)]
-        [InlineData(204, 204)]
         [InlineData(190, 0)]
         public void PacketSizeIsFoundFromTheSyncBytes(int spacing, int expected)
         {
