@@ -184,12 +184,12 @@ namespace TsDivide
             retItems[2] = String.Format("{0,14:N0}", this.FileLength);  // ファイルサイズ
             
             // 解析しないなら、ここでおしまい 
-            if (no_analyze)
+            // (no reader either when the file is missing or not a .ts file)
+            if (no_analyze || reader == null)
             {
                 return retItems;
             }
 
-            // Relies on reader, which is set whenever analysis ran for a .ts file.
             int sec = reader.getFullSec();              // 総複合化時間
 
             if (reader.hasStartTOT() && reader.hasEndTOT())

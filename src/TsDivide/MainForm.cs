@@ -645,8 +645,6 @@ namespace TsDivide
             //出力先フォルダを指定する
             if (fbdOutput.ShowDialog() == DialogResult.OK)
             {
-                ret = true;
-
                 lock (lstFileList)
                 {
                     divide_files = new String[lstFileList.SelectedItems.Count];
@@ -664,8 +662,8 @@ namespace TsDivide
                 log_file = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "divide"
                     + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".log");
 
-                // 実行開始
-                divideFile();
+                // 実行開始 (false when the batch already ended, every file skipped)
+                ret = divideFile();
             }
             // This runs after log_file has been set, so while dividing the list, Setting and Add
             // stay disabled. Start stays enabled so it can act as the cancel button.
@@ -741,7 +739,7 @@ namespace TsDivide
             if (reader.getFileLength() > drive.AvailableFreeSpace)
             {
                 printLog("出力先の空き容量が足りません。\r\n出力先：" + fbdOutput.SelectedPath + "\r\n" + path, true);
-                stopDivide(false);
+                stopDivide(true);
                 return false;
             }
 

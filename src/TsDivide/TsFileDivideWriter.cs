@@ -229,8 +229,9 @@ namespace TsDivide
 				//分割の有無
 				if (DoDivide)
 				{
-					// A split discards the buffered packets and does not advance start, so the
-					// same packet is handled again under fresh analysis data.
+					// The buffered packets still go to the old file. A split does not advance
+					// start, so the same packet is handled again under fresh analysis data.
+					base.push(divide_buffer, 0, divide_buffer_pos);
 					divide_buffer_pos = 0;
 					clear();
 					resetAnalizeData();

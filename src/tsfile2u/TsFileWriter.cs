@@ -96,8 +96,12 @@ namespace tsfile2u
 						open();
 					}
 				}
-				catch
+				catch (System.Exception e)
 				{
+					// The next part could not be made: the error goes to the reader, which
+					// stops, rather than every later packet being dropped.
+					lastException = e;
+					throw;
 				}
 			}
 		}

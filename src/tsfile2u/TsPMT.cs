@@ -76,6 +76,9 @@ namespace tsfile2u
 					{
 						return false;
 					}
+					// Unregistered while the old service id, PCR PID and streams still stand.
+					parent.removePmt( this );
+					stream_list.Clear();
 					//Program Information Section
 					int ptr = 0;
 					// The PCR PID is the 13 bits after 3 reserved bits.
@@ -90,7 +93,6 @@ namespace tsfile2u
 					ptr += 2 + program_info_len;
 
 					// Program Element Loop
-					parent.removePmt( this );
 					while ( ptr < buff.Length )
 					{
 						// Each entry needs 5 header bytes; a truncated tail stops parsing instead
@@ -161,7 +163,7 @@ namespace tsfile2u
 				fake[ 5 ] += 0x80;	//discontinuity_indicator
 				// Adds full_sec seconds; (ms * 1000) << 10 treats 1 ms as about 1024 units of the
 				// PCR value that getPcrtime returns.
-				long PTS = last_pcrtime + ((full_sec * 1000) << 10);
+				long PTS = last_pcrtime + ((full_sec * 1000L) << 10);
 				// Written from bit 34 downwards across six bytes, the adaptation-field PCR layout.
 				fake[ 6 ] = (byte)((PTS >> 34) & 0xFF);
 				fake[ 7 ] = (byte)((PTS >> 26) & 0xFF);

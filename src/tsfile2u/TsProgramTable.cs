@@ -108,8 +108,8 @@ namespace tsfile2u
 							}
 							//サービスIDが変わったら登録しなおす
 							if(sid != pmt.ServiceId){
-								// pmt4service is keyed by service id, so a changed id needs a
-								// remove and a re-add, or the old key would stay.
+								// pmt.push has already unregistered the old id and registered the
+								// new one, so this only registers the same PMT once more.
 								removePmt(pmt);
 								addPmt(pmt);
 							}
@@ -253,6 +253,8 @@ namespace tsfile2u
 			if (last_packet[0] == 0x47){
 				//前回のPATからトランスポートストリーム識別、バージョン番号、セクション番号を引き継ぐ
 				int ii = TsPacket.getSectionStartIndex( last_packet, 0 );
+				if ( TsPacket.getPayloadUnitStartIndicator( last_packet, 0 ))
+					ii += last_packet[ii] + 1;
 				buff[ index + 3 ] = last_packet[ii + 3];
 				buff[ index + 4 ] = last_packet[ii + 4];
 				buff[ index + 5 ] = last_packet[ii + 5];
@@ -321,6 +323,9 @@ namespace tsfile2u
 		internal byte[] createFakePcrPackets( int service_id, int packet_size, int full_sec ){
 			MemoryStream ms = new MemoryStream();
 			TsPMT pmt = getPmt4Service(-1);
+			if(pmt == null){
+				pmt = getPmt4Service( service_id );
+			}
 			foreach (TsPMT pmtx in pmt4service.Values){
 				if (service_id==0 || (pmt!=null && pmt.ServiceId==pmtx.ServiceId)){
 					if ( pmtx.last_pcr_packet[0] == 0x47 ){
@@ -398,8 +403,11 @@ namespace tsfile2u
 			lock(this){
 				pmt4service.Remove( pmt.ServiceId );
 				//登録の逆繰り
-				foreach (TsPmtStream tsps in pmt.StreamList.Values){
-					Hashtable ht = getPmtList(tsps.elementary_pid);
+				ArrayList pids = new ArrayList( pmt.StreamList.Keys );
+				pids.Add( pmt.PmtPid );
+				pids.Add( pmt.PcrPid );
+				foreach (int pid in pids){
+					Hashtable ht = getPmtList(pid);
 					if (ht!=null)ht.Remove(pmt.ServiceId);
 				}
 			}

@@ -580,6 +580,8 @@ namespace tsfile2u
             catch (Exception ex)
             {
                 showError("読み込み処理でエラーが発生しました。", ex);
+                //送信先を閉じる
+                close();
             }
 
 
@@ -1354,7 +1356,7 @@ namespace tsfile2u
                 {
                     return next - start;
                 }
-                if (send_service_id == -1)
+                if (send_service_id == -1 && TsPacket.is1SegPmtPid(pmt.PmtPid))
                 {
                     setSendService1Seg = true;
                     send_service_id = -1;

@@ -175,6 +175,8 @@ namespace tsfile2u
         internal override bool Start(int wait_second)
         {
             // Joins any old thread first, so a restart never runs two readers on one stream.
+            // The loop flag is cleared first, or the join would wait out its 10 seconds.
+            thread_loop = false;
             stopReadThread();
             bool ret = startReadThread();
 

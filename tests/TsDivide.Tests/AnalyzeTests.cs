@@ -57,7 +57,9 @@ namespace TsDivide.Tests
 
             foreach (string name in new string[] { "random.ts", "empty.ts", "rec.txt", "missing.ts" })
             {
-                Assert.Equal(SHUFFLE_LEVEL.LvX_NO_TS_FILE, new ClassTsDivideFile(Path.Combine(dir, name), false).ShuffleLevel);
+                ClassTsDivideFile file = new ClassTsDivideFile(Path.Combine(dir, name), false);
+                Assert.Equal(SHUFFLE_LEVEL.LvX_NO_TS_FILE, file.ShuffleLevel);
+                Assert.True(String.IsNullOrEmpty(file.getData()[7]));
             }
         }
 

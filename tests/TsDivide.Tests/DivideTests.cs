@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -19,9 +20,9 @@ namespace TsDivide.Tests
         }
 
         /// <summary>
-        /// Divides the recording into out/ and returns the divide log.
+        /// The reader of the recording with its writer to out/.
         /// </summary>
-        string[] Divide(TsMaker ts, bool divideService = true, bool dividePcr = true, bool divideTot = true)
+        TsDivideReader Reader(TsMaker ts, bool divideService = true, bool dividePcr = true, bool divideTot = true)
         {
             string path = ts.Save(Path.Combine(dir, "rec.ts"));
             string output = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
@@ -32,6 +33,15 @@ namespace TsDivide.Tests
             reader.TsSender = wr;
             reader.setDivideRule(divideService, dividePcr, divideTot);
             Assert.True(reader.isTsFile);
+            return reader;
+        }
+
+        /// <summary>
+        /// Divides the recording into out/ and returns the divide log.
+        /// </summary>
+        string[] Divide(TsMaker ts, bool divideService = true, bool dividePcr = true, bool divideTot = true)
+        {
+            TsDivideReader reader = Reader(ts, divideService, dividePcr, divideTot);
             Assert.True(reader.Start(0));
             for (int i = 0; i < 600 && !reader.isSendFinished; i++) Thread.Sleep(100);
             Assert.True(reader.isSendFinished);
@@ -78,8 +88,7 @@ namespace TsDivide.Tests
             Assert.Equal("rec(1).ts", log[2]);
             Assert.Contains("サービスが変化したので分割します。", log[1]);
             Assert.Contains("1 => 2", log[1]);
-            // the four video packets before the new PAT are discarded
-            AssertParts(ts, change - 4 * 188, change);
+            AssertParts(ts, change, change);
         }
 
         [Fact]
@@ -128,6 +137,41 @@ namespace TsDivide.Tests
             string[] log = Divide(ts, false, false, false);
 
             Assert.Contains("TOTとPCRの時間の進みに120秒の誤差が発生したので分割します。", log[1]);
+        }
+
+        [Fact]
+        public void NextPartThatCannotBeMadeStopsTheWriter()
+        {
+            TsMaker ts = new TsMaker();
+            ts.Play(10);
+            ts.Service = 2;
+            ts.Play(10);
+            string output = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
+            // a folder where the second part would go
+            Directory.CreateDirectory(Path.Combine(output, "rec(1).ts"));
+            TsFileDivideWriter wr = new TsFileDivideWriter();
+            wr.setFilename(Path.Combine(output, "rec.ts"));
+            wr.open();
+            byte[] data = ts.Data.ToArray();
+
+            Assert.ThrowsAny<Exception>(() => wr.push(data, 0, data.Length));
+            wr.close();
+        }
+
+        [Fact]
+        public void StartingAgainWhileReadingDoesNotWaitForTheReadThread()
+        {
+            TsMaker ts = new TsMaker();
+            ts.Play(10);
+            TsDivideReader reader = Reader(ts);
+            // the sending waits 3 seconds, while the read thread fills its buffer
+            Assert.True(reader.Start(3));
+            Thread.Sleep(300);
+            Stopwatch watch = Stopwatch.StartNew();
+
+            Assert.True(reader.Start(3));
+            Assert.True(watch.ElapsedMilliseconds < 2000);
+            reader.Stop();
         }
     }
 }

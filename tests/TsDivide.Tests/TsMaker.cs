@@ -16,20 +16,38 @@ namespace TsDivide.Tests
         internal DateTime Tot = new DateTime(2020, 1, 1, 12, 0, 0);
         int slice = 0;
 
-        int PmtPid { get { return 0x100 * Service; } }
-        int PcrPid { get { return 0x100 * Service + 0x11; } }
+        internal static int PmtPid(int service) { return 0x100 * service; }
+        internal static int PcrPid(int service) { return 0x100 * service + 0x11; }
 
         internal void Play(int seconds)
         {
             for (int i = 0; i < seconds * 10; i++, slice++)
             {
-                Write(Packet(0, Section(0x00, 1, new byte[] { 0, 0, 0xE0, 0x10, 0, (byte)Service, (byte)(0xE0 | PmtPid >> 8), (byte)PmtPid })));
-                Write(Packet(PmtPid, Section(0x02, Service, new byte[] { (byte)(0xE0 | PcrPid >> 8), (byte)PcrPid, 0xF0, 0, 0x02, (byte)(0xE0 | PcrPid >> 8), (byte)PcrPid, 0xF0, 0 })));
+                Write(PatPacket(Service));
+                Write(PmtPacket(Service));
                 if (slice % 50 == 0) Write(TotPacket(Tot));
-                Write(PcrPacket(PcrPid, Pcr, false));
-                for (int v = 0; v < 4; v++) Write(Packet(PcrPid, null));
+                Write(PcrPacket(PcrPid(Service), Pcr, false));
+                for (int v = 0; v < 4; v++) Write(Packet(PcrPid(Service), null));
                 Skip(100);
             }
+        }
+
+        /// <summary>
+        /// A PAT with the NIT and one service.
+        /// </summary>
+        internal static byte[] PatPacket(int service)
+        {
+            int pmt = PmtPid(service);
+            return Packet(0, Section(0x00, 1, new byte[] { 0, 0, 0xE0, 0x10, 0, (byte)service, (byte)(0xE0 | pmt >> 8), (byte)pmt }));
+        }
+
+        /// <summary>
+        /// The service's PMT with its PCR PID as the one video stream.
+        /// </summary>
+        internal static byte[] PmtPacket(int service)
+        {
+            int pcr = PcrPid(service);
+            return Packet(PmtPid(service), Section(0x02, service, new byte[] { (byte)(0xE0 | pcr >> 8), (byte)pcr, 0xF0, 0, 0x02, (byte)(0xE0 | pcr >> 8), (byte)pcr, 0xF0, 0 }));
         }
 
         /// <summary>
