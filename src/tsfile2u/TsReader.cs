@@ -580,8 +580,15 @@ namespace tsfile2u
             catch (Exception ex)
             {
                 showError("読み込み処理でエラーが発生しました。", ex);
-                //送信先を閉じる
-                close();
+                try
+                {
+                    //送信先を閉じる (a full disk can fail this again; the error is shown above)
+                    close();
+                }
+                catch (Exception closeEx)
+                {
+                    debugWrite("送信先を閉じられませんでした。", closeEx);
+                }
             }
 
 
