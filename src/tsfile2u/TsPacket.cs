@@ -177,7 +177,8 @@ namespace tsfile2u
 		}
 
 		/// <summary>
-		/// The nearest index at or before i where the packets are in sync; i itself when none is found.
+		/// The nearest index at or before i where the packets are in sync; head when none is found,
+		/// so a caller stepping back from i does not search the same bytes again.
 		/// </summary>
 		internal static int syncPacketReverse( byte[] buff, int i, int head, int packetSize )
 		{
@@ -197,7 +198,7 @@ namespace tsfile2u
 					}
 				}
 			}
-			return i;
+			return head;
 		}
 
 		/// <summary>

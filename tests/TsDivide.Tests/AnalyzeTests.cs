@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -42,6 +43,21 @@ namespace TsDivide.Tests
             Assert.Equal("1", row[5]);
             Assert.Equal("2", row[6]);
             Assert.Equal("中", row[7]);
+        }
+
+        [Fact]
+        public void RecordingEndingInZerosGivesItsRowAtOnce()
+        {
+            TsMaker ts = new TsMaker();
+            ts.Play(20);
+            ts.Write(new byte[2 << 20]);
+            string path = ts.Save(Path.Combine(dir, "rec.ts"));
+            Stopwatch watch = Stopwatch.StartNew();
+
+            string[] row = new ClassTsDivideFile(path, false).getData();
+
+            Assert.True(watch.ElapsedMilliseconds < 5000);
+            Assert.Equal("00:00:19", row[4]);
         }
 
         [Fact]
