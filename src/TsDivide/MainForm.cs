@@ -662,7 +662,7 @@ namespace TsDivide
                 log_file = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "divide"
                     + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".log");
 
-                // 実行開始 (false when the batch already ended, every file skipped)
+                // 実行開始 (false when the batch has already ended)
                 ret = divideFile();
             }
             // This runs after log_file has been set, so while dividing the list, Setting and Add
