@@ -39,7 +39,7 @@ namespace TsDivide
         System.Windows.Forms.ColumnHeader FullPathColumn;
         System.Windows.Forms.ColumnHeader AlertColumn;
         System.Windows.Forms.ColumnHeader TopServiceColumn;
-        System.Windows.Forms.ColumnHeader TailServideColumn;
+        System.Windows.Forms.ColumnHeader TailServiceColumn;
         System.Windows.Forms.Button btnDelete;
         System.Windows.Forms.ListView lstFileList;
         System.Windows.Forms.Label lblMessage;
@@ -78,7 +78,7 @@ namespace TsDivide
 			this.FullPathColumn = new System.Windows.Forms.ColumnHeader();
 			this.lstFileList = new System.Windows.Forms.ListView();
 			this.TopServiceColumn = new System.Windows.Forms.ColumnHeader();
-			this.TailServideColumn = new System.Windows.Forms.ColumnHeader();
+			this.TailServiceColumn = new System.Windows.Forms.ColumnHeader();
 			this.AlertColumn = new System.Windows.Forms.ColumnHeader();
 			this.btnStart = new System.Windows.Forms.Button();
 			this.btnAddFile = new System.Windows.Forms.Button();
@@ -138,7 +138,7 @@ namespace TsDivide
 																						   this.DateColumn,
 																						   this.TimeColumn,
 																						   this.TopServiceColumn,
-																						   this.TailServideColumn,
+																						   this.TailServiceColumn,
 																						   this.AlertColumn});
 			this.lstFileList.FullRowSelect = true;
 			this.lstFileList.GridLines = true;
@@ -159,10 +159,10 @@ namespace TsDivide
 			this.TopServiceColumn.Text = "先頭サービス";
 			this.TopServiceColumn.Width = 100;
 			// 
-			// TailServideColumn
+			// TailServiceColumn
 			// 
-			this.TailServideColumn.Text = "末尾サービス";
-			this.TailServideColumn.Width = 100;
+			this.TailServiceColumn.Text = "末尾サービス";
+			this.TailServiceColumn.Width = 100;
 			// 
 			// AlertColumn
 			// 
@@ -289,7 +289,7 @@ namespace TsDivide
         /// <summary>
         /// 分割実行中か
         /// </summary>
-        private bool isDividing { get { return (log_file != null ? true : false); } }
+        private bool isDividing { get { return log_file != null; } }
         /// <summary>
         /// 登録されているファイル情報
         /// キー：フルパス
@@ -360,11 +360,10 @@ namespace TsDivide
 
             // DoubleBufferedの強制書き換え
             // （リストのちらつき防止）
-            Type type = typeof(DataGridView);
             // DoubleBuffered is a protected member declared on Control, so it can only be switched
             // on from outside the control through reflection. Setting it on the list reduces
             // flicker while many rows are added.
-            PropertyInfo pi = type.GetProperty("DoubleBuffered",
+            PropertyInfo pi = typeof(Control).GetProperty("DoubleBuffered",
                 BindingFlags.NonPublic | BindingFlags.Instance);
             pi.SetValue(lstFileList, true, null);
         }
@@ -468,7 +467,6 @@ namespace TsDivide
         private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
         {
             string[] fileNames = (string[])e.Argument;
-            BackgroundWorker backgroundWorker1 = (BackgroundWorker)sender;
 
             int progress = 0;
             // ファイル名を順に解析
@@ -538,7 +536,7 @@ namespace TsDivide
             if (classFile.ShuffleLevel == SHUFFLE_LEVEL.LvX_NO_TS_FILE) return;
             // Files of zero length are recorded so they are not analyzed again, but they are never
             // shown in the list.
-            hshHasFiles.Add((object)path, (object)classFile);
+            hshHasFiles.Add(path, classFile);
 
             if (classFile.FileLength > 0)
             {
@@ -1026,14 +1024,13 @@ namespace TsDivide
         /// </summary>
         internal void loadIni()
         {
-            string inipath = ini_path;
             string section = Application.ProductName;
 
             // 位置
-            Width = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "WindowWidth", 840, inipath), MinimumSize.Width, Screen.PrimaryScreen.WorkingArea.Width);
-            Height = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "WindowHeight", 200, inipath), MinimumSize.Height, Screen.PrimaryScreen.WorkingArea.Height);
-            int x = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "Location_X", 0, inipath), 0, Screen.PrimaryScreen.WorkingArea.Width - Width);
-            int y = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "Location_Y", 0, inipath), 0, Screen.PrimaryScreen.WorkingArea.Height - Height);
+            Width = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "WindowWidth", 840, ini_path), MinimumSize.Width, Screen.PrimaryScreen.WorkingArea.Width);
+            Height = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "WindowHeight", 200, ini_path), MinimumSize.Height, Screen.PrimaryScreen.WorkingArea.Height);
+            int x = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "Location_X", 0, ini_path), 0, Screen.PrimaryScreen.WorkingArea.Width - Width);
+            int y = CommonMethod.mathRange(IniFileHandler.GetPrivateProfileInt(section, "Location_Y", 0, ini_path), 0, Screen.PrimaryScreen.WorkingArea.Height - Height);
             Location = new Point(x, y);
 
 
@@ -1045,15 +1042,15 @@ namespace TsDivide
             TimeColumn.Width = Math.Max(1, IniFileHandler.GetPrivateProfileInt(section, "TimeColumn", TimeColumn.Width, ini_path));
             AlertColumn.Width = Math.Max(1, IniFileHandler.GetPrivateProfileInt(section, "AlertColumn", AlertColumn.Width, ini_path));
             TopServiceColumn.Width = Math.Max(1, IniFileHandler.GetPrivateProfileInt(section, "TopServiceColumn", TopServiceColumn.Width, ini_path));
-            TailServideColumn.Width = Math.Max(1, IniFileHandler.GetPrivateProfileInt(section, "TailServideColumn", TailServideColumn.Width, ini_path));
+            TailServiceColumn.Width = Math.Max(1, IniFileHandler.GetPrivateProfileInt(section, "TailServideColumn", TailServiceColumn.Width, ini_path));
 
             // 解析
-            NoAnalyze = IniFileHandler.GetPrivateProfileInt(section, "NoAnalyze", 0, inipath) != 0 ? true : false;
+            NoAnalyze = IniFileHandler.GetPrivateProfileInt(section, "NoAnalyze", 0, ini_path) != 0;
 
             // Any nonzero value means on, and a missing key defaults to on.
-            DivideService = IniFileHandler.GetPrivateProfileInt(section, "DivideService", 1, inipath) != 0 ? true : false;
-            DividePcr = IniFileHandler.GetPrivateProfileInt(section, "DividePcr", 1, inipath) != 0 ? true : false;
-            DivideTot = IniFileHandler.GetPrivateProfileInt(section, "DivideTot", 1, inipath) != 0 ? true : false;
+            DivideService = IniFileHandler.GetPrivateProfileInt(section, "DivideService", 1, ini_path) != 0;
+            DividePcr = IniFileHandler.GetPrivateProfileInt(section, "DividePcr", 1, ini_path) != 0;
+            DivideTot = IniFileHandler.GetPrivateProfileInt(section, "DivideTot", 1, ini_path) != 0;
         }
 
         /// <summary>
@@ -1097,7 +1094,7 @@ namespace TsDivide
                 IniFileHandler.appendIni(ini_path, section, "TimeColumn", TimeColumn.Width);
                 IniFileHandler.appendIni(ini_path, section, "AlertColumn", AlertColumn.Width);
                 IniFileHandler.appendIni(ini_path, section, "TopServiceColumn", TopServiceColumn.Width);
-                IniFileHandler.appendIni(ini_path, section, "TailServideColumn", TailServideColumn.Width, "; 各列の幅です。\r\n");
+                IniFileHandler.appendIni(ini_path, section, "TailServideColumn", TailServiceColumn.Width, "; 各列の幅です。\r\n");
                 IniFileHandler.appendIni(ini_path, section, "NoAnalyze", (NoAnalyze ? 1 : 0), "; 1ならファイル追加時に混在率などの解析を行いません。\r\n");
                 IniFileHandler.appendIni(ini_path, section, "DivideService", (DivideService ? 1 : 0), "; 1ならサービスの変化時にファイル分割をします。0なら分割をしません\r\n");
                 IniFileHandler.appendIni(ini_path, section, "DividePcr", (DividePcr ? 1 : 0), "; 1ならPCRが１分以上飛んだ時にファイル分割をします。0なら分割をしません\r\n");
