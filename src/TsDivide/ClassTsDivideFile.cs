@@ -339,8 +339,8 @@ namespace TsDivide
                 for (int j = 0; j < tot_check_max_loop; j++)
                 {
                     // 取得したファイルデータの一定サイズ分を読む
-                    byte[] makeTemporary = readArea(tot_check_size * j, tot_check_size);
-                    if (makeTemporary.Length == 0)
+                    byte[] readByte = readArea(tot_check_size * j, tot_check_size);
+                    if (readByte.Length == 0)
                     {
                         return ret;
                     }
@@ -349,7 +349,7 @@ namespace TsDivide
                     {
                         // The packet size is taken from the first block only, and the scan gives
                         // up at once if the data is not recognised as TS.
-                        ReadPacketSize = TsPacket.analyzePacketSize(makeTemporary, 0);
+                        ReadPacketSize = TsPacket.analyzePacketSize(readByte, 0);
 
                         if (!isTsFile)
                         {
@@ -361,24 +361,24 @@ namespace TsDivide
                     int syncBufSize;
                     // Stops 188 bytes before the end so that a packet read from syncIndex stays
                     // inside the array.
-                    while (syncIndex < makeTemporary.Length - 188)
+                    while (syncIndex < readByte.Length - 188)
                     {
-                        syncIndex  = checkSyncIndex(makeTemporary, syncIndex, makeTemporary.Length, out syncBufSize, false);
+                        syncIndex  = checkSyncIndex(readByte, syncIndex, readByte.Length, out syncBufSize, false);
                         if (syncIndex < 0)
                         {
                             break;
                         }
                         
-                        TsPacket.PacketType pt = pat.push(makeTemporary, syncIndex);
+                        TsPacket.PacketType pt = pat.push(readByte, syncIndex);
 
                         switch (pt)
                         {
                             case TsPacket.PacketType.PCR: // PCR
                                 // 最初に見付かったPCR
-                                long firstPcr = TsPacket.getPcrtime(makeTemporary, syncIndex);
+                                long firstPcr = TsPacket.getPcrtime(readByte, syncIndex);
                                 if (firstPcr > 0)
                                 {
-                                    int pid = TsPacket.getPid(makeTemporary, syncIndex);
+                                    int pid = TsPacket.getPid(readByte, syncIndex);
                                     pat.getPmt(pid);
                                     // 最初の時間の場合は、時間をPCRに記録しておく
                                     if (pcrtime[pid].topPcrTime > 0)
@@ -406,7 +406,7 @@ namespace TsDivide
                             case TsPacket.PacketType.TOT:
                                 DateTime dt;
                                 if (!totFlg
-                                    && TsPacket.getTotDatetime(makeTemporary, syncIndex, out dt))
+                                    && TsPacket.getTotDatetime(readByte, syncIndex, out dt))
                                 {
                                     top_tot_datetime = dt;
                                     // The PCR offset before the first TOT is kept, so getStartTOT
@@ -475,30 +475,30 @@ namespace TsDivide
                 for (int j = 0; j < tot_check_max_loop; j++)
                 {
                     // 取得したファイルデータの一定サイズ分を読む
-                    long readSize = Math.Max(getFileLength() - tot_check_size * (j + 1), 0);
+                    long seekPosition = Math.Max(getFileLength() - tot_check_size * (j + 1), 0);
 
-                    byte[] makeTemporary = readArea(readSize , tot_check_size);
-                    if (makeTemporary.Length == 0)
+                    byte[] readByte = readArea(seekPosition , tot_check_size);
+                    if (readByte.Length == 0)
                     {
                         return retLastSec;
                     }
 
-                    for (int i = makeTemporary.Length - ReadPacketSize; 0 <= i ; i-=ReadPacketSize)
+                    for (int i = readByte.Length - ReadPacketSize; 0 <= i ; i-=ReadPacketSize)
                     {
-                        i = TsPacket.syncPacketReverse(makeTemporary, i, 0, ReadPacketSize);
+                        i = TsPacket.syncPacketReverse(readByte, i, 0, ReadPacketSize);
                         
-                        TsPacket.PacketType pt = pat.push(makeTemporary, i);
+                        TsPacket.PacketType pt = pat.push(readByte, i);
 
                         switch (pt)
                         {
                             case TsPacket.PacketType.PCR:
 
-                                int pid = TsPacket.getPid(makeTemporary, i);
+                                int pid = TsPacket.getPid(readByte, i);
                                 TsPMT pmt = pat.getPmt(pid);
                                 if( pmt != null
                                     && pmt.PcrPid == pid)
                                 {
-                                    long pcr = TsPacket.getPcrtime(makeTemporary, i);
+                                    long pcr = TsPacket.getPcrtime(readByte, i);
                                     if (pcr > 0)
                                     {
                                         if (pcrtime[pid].topPcrTime > 0)
@@ -559,7 +559,7 @@ namespace TsDivide
                             case TsPacket.PacketType.TOT:
                                 DateTime dt;
                                 if( !totFlg
-                                    && TsPacket.getTotDatetime(makeTemporary, i, out dt))
+                                    && TsPacket.getTotDatetime(readByte, i, out dt))
                                 {
                                     tail_tot_datetime = dt;
 
@@ -583,13 +583,13 @@ namespace TsDivide
                                     // PCRs carried in other packet types are stored with a
                                     // negative sign, so they can later serve as the reference for
                                     // that PID.
-                                    long fisrt_pcr = TsPacket.getPcrtime(makeTemporary, i);
-                                    int wk_pid = TsPacket.getPid(makeTemporary, i);
-                                    if (fisrt_pcr > 0
+                                    long first_pcr = TsPacket.getPcrtime(readByte, i);
+                                    int wk_pid = TsPacket.getPid(readByte, i);
+                                    if (first_pcr > 0
                                         && firstPcr[wk_pid] == 0)
                                     {
                                         // 色んなパケットから、末尾PCR以前のPCRを拾いつつ。
-                                        firstPcr[wk_pid] = -fisrt_pcr;
+                                        firstPcr[wk_pid] = -first_pcr;
                                     }
                                 }
 
@@ -603,7 +603,7 @@ namespace TsDivide
                         }
                     }
 
-                    if (readSize <= 0)
+                    if (seekPosition <= 0)
                     { 
                         // 末尾を過ぎたら終わり
                         break;
