@@ -21,7 +21,7 @@ namespace tsfile2u
         /// <summary>
         /// 送信開始時間
         /// </summary>
-        protected DateTime deley_start_time;
+        protected DateTime delay_start_time;
         /// <summary>
         /// 最初にループする前に遅延する時間（msec   -値にすると前の映像が表示される）
         /// </summary>
@@ -151,7 +151,7 @@ namespace tsfile2u
 
 
         object objLockSeek2Sec = new object();
-        protected int seek_sec2 = -1;
+        protected int seek2sec = -1;
 
         protected object lock4Pause = new object();
 
@@ -279,7 +279,7 @@ namespace tsfile2u
                         {
                             return false;
                         };
-                        deley_start_time = DateTime.Now.AddSeconds(wait_second);
+                        delay_start_time = DateTime.Now.AddSeconds(wait_second);
 
                         is_run = true;
                         thread_run_flag = true;
@@ -312,7 +312,7 @@ namespace tsfile2u
                 {
                     is_pausing = false;
                     thread_run_flag = false;
-                    seek_sec2 = -1;
+                    seek2sec = -1;
                 }
                 isFileEnd = false;
                 fullSec = 0;
@@ -419,7 +419,7 @@ namespace tsfile2u
                 }
 
                 //指定時刻を再生位置として送信開始
-                firstDelay(deley_start_time);
+                firstDelay(delay_start_time);
 
                 sendFakePatPacket(1);
 
@@ -475,7 +475,7 @@ namespace tsfile2u
                             error_count = 0;
                         }
                         int send_count = 0;
-                        while (start <= remain_buff.length - ReadPacketSize && seek_sec2 < 0 && thread_run_flag)
+                        while (start <= remain_buff.length - ReadPacketSize && seek2sec < 0 && thread_run_flag)
                         {
                             if (pause2seek())
                             {
@@ -483,14 +483,14 @@ namespace tsfile2u
                             }
 
                             //1パケット分の処理
-                            int nowPcr = 0;
+                            int packet_size = 0;
                             next_start = 0;
 
                             lock (objPcrTimeLock)
                             {
-                                nowPcr = analyzeNowPcr(remain_buff.data, remain_buff.position, ref start, out next_start, remain_buff.length);
+                                packet_size = analyzeNowPcr(remain_buff.data, remain_buff.position, ref start, out next_start, remain_buff.length);
                             }
-                            if (nowPcr > 0)
+                            if (packet_size > 0)
                             {
                                 //PAT情報再構築等処理
                                 TsPacket.PacketType packet_type = TsPacket.PacketType.ETC;
@@ -505,7 +505,7 @@ namespace tsfile2u
                                 }
 
                                 //送信先の書き込み処理
-                                int ret = pushPacket2Sender(remain_buff.data, start, nowPcr, packet_type);
+                                int ret = pushPacket2Sender(remain_buff.data, start, packet_size, packet_type);
                                 if (ret < 0)
                                 {
                                     showError("パケットの送信に失敗したので再生を停止します。", getSenderException());
@@ -531,11 +531,11 @@ namespace tsfile2u
 
                         lock (objPcrTimeLock)
                         {
-                            if (seek_sec2 >= 0)
+                            if (seek2sec >= 0)
                             {
                                 seekSec4Thread();
                                 remain_buff.length = 0;
-                                seek_sec2 = -1;
+                                seek2sec = -1;
                                 sender.clear();
                                 resetSyncPcr();
                                 sendFakePatPacket(1);
@@ -636,12 +636,12 @@ namespace tsfile2u
         {
             if ((send_fake_PAT & timing) == timing)
             {
-                int pmt_sevice_id = send_service_id;
+                int pmt_service_id = send_service_id;
                 if (timing == 2)
                 {
-                    pmt_sevice_id = -2;
+                    pmt_service_id = -2;
                 }
-                byte[] temp = pat.createFakePacket(pmt_sevice_id, SendPacketSize);
+                byte[] temp = pat.createFakePacket(pmt_service_id, SendPacketSize);
                 sender.push(temp, 0, temp.Length);
             }
         }
@@ -777,7 +777,7 @@ namespace tsfile2u
             {
                 Thread.Sleep(1);
                 resetSyncPcr();
-                if (seek_sec2 >= 0)
+                if (seek2sec >= 0)
                 {
                     return true;
                 }
@@ -796,7 +796,7 @@ namespace tsfile2u
         {
             get
             {
-                return seek_sec2 >= 0;
+                return seek2sec >= 0;
             }
         }
         /// <summary>
@@ -807,7 +807,7 @@ namespace tsfile2u
         {
             bool ret = false;
 
-            while (seek_sec2 >= 0)
+            while (seek2sec >= 0)
             {
                 Application.DoEvents();
                 Thread.Sleep(5);
@@ -987,7 +987,7 @@ namespace tsfile2u
 
             lock (objLockSeek2Sec)
             {
-                seek_sec2 = sec;
+                seek2sec = sec;
                 nowMilliSec = sec * 1000;
                 isFileEnd = false;
                 clearBuffer();
@@ -1005,8 +1005,8 @@ namespace tsfile2u
 
                 lock (objPcrTimeLock)
                 {
-                    int seek_sec3 = seek_sec2;
-                    long offset = calcSeekSec2Offset(seek_sec3);
+                    int seek_sec = seek2sec;
+                    long offset = calcSeekSec2Offset(seek_sec);
                     if (offset <= 0)
                     {
                         offset = 0;
@@ -1017,16 +1017,16 @@ namespace tsfile2u
                         int lastsec = -1;
                         for (int i = 0; i < 16; i++)
                         {
-                            int nowSec = analyzeSeekPcr(seek_sec3, offset);
+                            int nowSec = analyzeSeekPcr(seek_sec, offset);
 
                             if (nowSec < 0)
                             {
                                 break;
                             }
 
-                            offset = calcSeekSec2Offset(seek_sec3);
+                            offset = calcSeekSec2Offset(seek_sec);
 
-                            if (seek_sec3 == nowSec || lastsec == nowSec)
+                            if (seek_sec == nowSec || lastsec == nowSec)
                             {
                                 break;
                             }
@@ -1041,7 +1041,7 @@ namespace tsfile2u
                     {
                         resetSyncPcr();
                         sender.clear();
-                        seek_sec2 = -1;
+                        seek2sec = -1;
                     }
                 }
                 Thread.Sleep(5);
@@ -1140,7 +1140,7 @@ namespace tsfile2u
         /// <returns></returns>
         int analyzeSeekPcr(int sec, long offset)
         {
-            int secondagain = -1;
+            int now_sec = -1;
 
             for (int step = 0; step < 10; step++)
             {
@@ -1169,19 +1169,19 @@ namespace tsfile2u
                             && pmt != null && pmt.PcrPid == pid)
                         {
                             this.pcrtime[pid].last_pcrtime = pcrtime;
-                            secondagain = (int)(this.pcrtime[pid].getNowFileMsec() / 1000);
+                            now_sec = (int)(this.pcrtime[pid].getNowFileMsec() / 1000);
 
-                            entrySeekSecond(seekPosition + i, secondagain, true);
+                            entrySeekSecond(seekPosition + i, now_sec, true);
 
-                            if (secondagain >= sec)
+                            if (now_sec >= sec)
                             {
-                                return secondagain;
+                                return now_sec;
                             }
                         }
                     }
                 }
             }
-            return secondagain;
+            return now_sec;
         }
 
         private void entrySeekSecond(long seek_position, int now_sec, bool retry_get_fullsec)
@@ -1423,7 +1423,7 @@ namespace tsfile2u
 
             if (this.pcrtime[pid].topPcrTime > 0)
             {
-                if (seek_sec2 < 0)
+                if (seek2sec < 0)
                 {
                     //再生開始位置からの時間を求め、再生位置確認行列に代入
                     long nowMilliSec = TsPacket.pcr2msec(this.pcrtime[pid].topPcrTime, pcrtime);

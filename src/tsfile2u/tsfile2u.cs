@@ -86,10 +86,10 @@ namespace tsfile2u
                 {
                     // 待機時間
                     int wait_time = 1;
-                    // A negative seek_sec2 means no seek is pending, so the thread fills the
+                    // A negative seek2sec means no seek is pending, so the thread fills the
                     // buffer; otherwise it only pumps messages and waits briefly on
                     // objPcrTimeLock.
-                    if (seek_sec2 < 0)
+                    if (seek2sec < 0)
                     {
                         //------------------------------------------------------
                         // BUFFERを上限まで貯める。
@@ -392,8 +392,8 @@ namespace tsfile2u
                             // Example: a block at position 1000 with length 500 and a seek to 1200
                             // gives addLength 200, so its remaining 300 bytes become the block
                             // data at position 1200.
-                            int readData = rb.length - addLength;
-                            rb.overWrite(rb.data, addLength, readData);
+                            int readLength = rb.length - addLength;
+                            rb.overWrite(rb.data, addLength, readLength);
                             rb.position = seek;
                             ret = rb.position;
                             break;
