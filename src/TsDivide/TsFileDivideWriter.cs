@@ -23,9 +23,9 @@ namespace TsDivide
 		{
 			aryLog = new ArrayList();
 			base.setFilename(file);
-			resetAnalizeData();
+			resetAnalyzeData();
 		}
-		private void resetAnalizeData()
+		private void resetAnalyzeData()
 		{
 			this.pat = new tsfile2u.TsProgramTable();
 			for (int i = 0; i < 0x2000; i++)
@@ -65,7 +65,7 @@ namespace TsDivide
 			while (start < end)
 			{
 				bool DoDivide = false;
-				bool Enable = true;
+				bool DoFlush = true;
 				//パケットの種類と、分割条件を検索する
 				tsfile2u.TsPacket.PacketType type = pat.push(data, start);
 				switch (type)
@@ -129,8 +129,8 @@ namespace TsDivide
 						}
 						break;
 					case tsfile2u.TsPacket.PacketType.PCR:
-						long pts = tsfile2u.TsPacket.getPcrtime(data, start);
-						if (pts > 0)
+						long pcr = tsfile2u.TsPacket.getPcrtime(data, start);
+						if (pcr > 0)
 						{
 							int pid = tsfile2u.TsPacket.getPid(data, start);
 							if ( last_pcr[pid] >= 0 )
@@ -138,7 +138,7 @@ namespace TsDivide
 								long backup = now_msec;
 								// Elapsed time is measured from the first PCR of this PID, offset
 								// by the stream time at that moment.
-								now_msec = tsfile2u.TsPacket.pcr2msec(start_pcr[pid], pts) + start_pcr_msec[pid];
+								now_msec = tsfile2u.TsPacket.pcr2msec(start_pcr[pid], pcr) + start_pcr_msec[pid];
 								// Backward steps show up as huge forward values in pcr2msec, so
 								// anything of a day or more is treated as a reversal.
 								if ( now_msec - backup > 60000 )
@@ -149,28 +149,28 @@ namespace TsDivide
 										if (DividePcr)
 										{
 											aryLog.Add("\tPCRが" + diff + "秒飛んだので分割します。\r\n\t" +
-												"PID=" + pid + "  " + last_pcr[pid] + " => " + pts);
+												"PID=" + pid + "  " + last_pcr[pid] + " => " + pcr);
 											DoDivide = true;
 										}
 									}
 									else
 									{
 										aryLog.Add("\tPCRが逆転したので分割します。\r\n\t" +
-											"PID=" + pid + "  " + last_pcr[pid] + " => " + pts);
+											"PID=" + pid + "  " + last_pcr[pid] + " => " + pcr);
 										DoDivide = true;
 									}
 								}
 							}
 							else
 							{
-								start_pcr[pid] = pts;
+								start_pcr[pid] = pcr;
 								start_pcr_msec[pid] = now_msec;
 							}
-							last_pcr[pid] = pts;
+							last_pcr[pid] = pcr;
 						}
 						else
 						{
-							Enable = false;
+							DoFlush = false;
 						}
 						break;
 					case tsfile2u.TsPacket.PacketType.TOT:
@@ -223,7 +223,7 @@ namespace TsDivide
 						}
 						break;
 					default:
-						Enable = false;
+						DoFlush = false;
 						break;
 				}
 				//分割の有無
@@ -234,7 +234,7 @@ namespace TsDivide
 					base.push(divide_buffer, 0, divide_buffer_pos);
 					divide_buffer_pos = 0;
 					clear();
-					resetAnalizeData();
+					resetAnalyzeData();
 					divide_count++;
 				}
 				else
@@ -249,7 +249,7 @@ namespace TsDivide
 					divide_buffer_pos += packet_size;
 					// Control packets flush the buffer right away, so everything before a split
 					// point has reached the file before clear() runs.
-					if (Enable || divide_buffer_pos + packet_size > divide_buffer.Length)
+					if (DoFlush || divide_buffer_pos + packet_size > divide_buffer.Length)
 					{
 						//バッファが一杯になったか、PAT、PMT、PCR、TOTだったらバッファを吐く
 						base.push(divide_buffer, 0, divide_buffer_pos);

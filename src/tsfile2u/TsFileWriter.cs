@@ -111,14 +111,14 @@ namespace tsfile2u
 		/// <returns></returns>
 		protected string createFilename()
 		{
-			string filepath3 = Path.GetExtension(start_filepath);
-			string filepath2 = Path.Combine( Path.GetDirectoryName( start_filepath ), Path.GetFileNameWithoutExtension(start_filepath));
+			string extension = Path.GetExtension(start_filepath);
+			string path_without_extension = Path.Combine( Path.GetDirectoryName( start_filepath ), Path.GetFileNameWithoutExtension(start_filepath));
 			// Adds "(n)" to the start name until a free name is found; file_number keeps growing,
 			// so later parts never reuse lower numbers.
 			while (File.Exists(filepath))
 			{
 				file_number++;
-				filepath = filepath2+"("+file_number+")"+filepath3;
+				filepath = path_without_extension+"("+file_number+")"+extension;
 			}
 			return filepath;
 		}
