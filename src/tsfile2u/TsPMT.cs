@@ -99,9 +99,9 @@ namespace tsfile2u
 						// of reading past the buffer.
 						if ( ptr + 5 > buff.Length ) break;
 						TsPmtStream pmt_stream = new TsPmtStream();
-						pmt_stream.stream_type = (byte)buff[ptr];
-						pmt_stream.elementary_pid = ((buff[ptr+1]&0x1f)<<8) | (byte)buff[ptr + 2];
-						pmt_stream.es_length = ((buff[ptr+3]&0xF)<<8) | (byte)buff[ptr + 4];
+						pmt_stream.stream_type = buff[ptr];
+						pmt_stream.elementary_pid = ((buff[ptr+1]&0x1f)<<8) | buff[ptr + 2];
+						pmt_stream.es_length = ((buff[ptr+3]&0xF)<<8) | buff[ptr + 4];
 						ptr += 5;
 						// An ES info length that runs past the section end ends the loop, and the
 						// entries parsed so far stay.
@@ -163,14 +163,14 @@ namespace tsfile2u
 				fake[ 5 ] += 0x80;	//discontinuity_indicator
 				// Adds full_sec seconds; (ms * 1000) << 10 treats 1 ms as about 1024 units of the
 				// PCR value that getPcrtime returns.
-				long PTS = last_pcrtime + ((full_sec * 1000L) << 10);
+				long pcr = last_pcrtime + ((full_sec * 1000L) << 10);
 				// Written from bit 34 downwards across six bytes, the adaptation-field PCR layout.
-				fake[ 6 ] = (byte)((PTS >> 34) & 0xFF);
-				fake[ 7 ] = (byte)((PTS >> 26) & 0xFF);
-				fake[ 8 ] = (byte)((PTS >> 18) & 0xFF);
-				fake[ 9 ] = (byte)((PTS >> 10) & 0xFF);
-				fake[ 10 ] = (byte)((PTS >> 2) & 0xFF);
-				fake[ 11 ] = (byte)((PTS) & 0xFF);
+				fake[ 6 ] = (byte)((pcr >> 34) & 0xFF);
+				fake[ 7 ] = (byte)((pcr >> 26) & 0xFF);
+				fake[ 8 ] = (byte)((pcr >> 18) & 0xFF);
+				fake[ 9 ] = (byte)((pcr >> 10) & 0xFF);
+				fake[ 10 ] = (byte)((pcr >> 2) & 0xFF);
+				fake[ 11 ] = (byte)((pcr) & 0xFF);
 				return fake;
 		}
 	}

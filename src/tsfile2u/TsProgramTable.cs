@@ -235,8 +235,7 @@ namespace tsfile2u
 		private byte[] createFakePatPacket( TsPMT pmt )
 		{
 			fake_cc++;
-			byte[] pmtarry = new byte[188];
-			byte[] buff = pmtarry;
+			byte[] buff = new byte[188];
 			for ( int i = 0 ; i < 12 ; i ++ )
 				buff[i] = 0;
 			for ( int i = 12 ; i < 188 ; i ++ )
@@ -244,7 +243,7 @@ namespace tsfile2u
 
 			buff[ 0 ] = 0x47;
 			buff[ 1 ] |= 0x40;	//payload_unit_start_indicator
-			buff[ 3 ] |= (byte)((byte)0x10 | fake_cc & (byte)0x0f );	//payloadのみ + continuity_counter
+			buff[ 3 ] |= (byte)(0x10 | fake_cc & 0x0f );	//payloadのみ + continuity_counter
 			int index = TsPacket.getSectionStartIndex(buff,0);
 			if ( TsPacket.getPayloadUnitStartIndicator( buff, 0 ))
 				index += buff[index] + 1;
@@ -252,14 +251,14 @@ namespace tsfile2u
 			buff[ index + 1 ] = 176;
 			if (last_packet[0] == 0x47){
 				//前回のPATからトランスポートストリーム識別、バージョン番号、セクション番号を引き継ぐ
-				int ii = TsPacket.getSectionStartIndex( last_packet, 0 );
+				int last_index = TsPacket.getSectionStartIndex( last_packet, 0 );
 				if ( TsPacket.getPayloadUnitStartIndicator( last_packet, 0 ))
-					ii += last_packet[ii] + 1;
-				buff[ index + 3 ] = last_packet[ii + 3];
-				buff[ index + 4 ] = last_packet[ii + 4];
-				buff[ index + 5 ] = last_packet[ii + 5];
-				buff[ index + 6 ] = last_packet[ii + 6];
-				buff[ index + 7 ] = last_packet[ii + 7];
+					last_index += last_packet[last_index] + 1;
+				buff[ index + 3 ] = last_packet[last_index + 3];
+				buff[ index + 4 ] = last_packet[last_index + 4];
+				buff[ index + 5 ] = last_packet[last_index + 5];
+				buff[ index + 6 ] = last_packet[last_index + 6];
+				buff[ index + 7 ] = last_packet[last_index + 7];
 			}else{
 				buff[ index + 3 ] = 0x7f; //トランスポートストリーム識別
 				buff[ index + 4 ] = 0xe4;
@@ -267,13 +266,13 @@ namespace tsfile2u
 				buff[ index + 6 ] = 0; //セクション番号
 				buff[ index + 7 ] = 0; //最終セクション番号
 			}
-			rewritePAT( ref pmtarry, 0, pmt, true );
+			rewritePAT( ref buff, 0, pmt, true );
 			// If the result matches the last packet, counter included, the cached array is
 			// returned instead of the new one.
-			if ((pmtarry[3]&0xf)==(last_create_packet[3]&0xf) && CommonMethod.memcmp(pmtarry,4,last_create_packet,4,184)==0){
-				pmtarry = this.last_create_packet;
+			if ((buff[3]&0xf)==(last_create_packet[3]&0xf) && CommonMethod.memcmp(buff,4,last_create_packet,4,184)==0){
+				buff = this.last_create_packet;
 			}
-		   return pmtarry;
+		   return buff;
 		}
 		internal void rewritePAT( ref byte[] data, int start, TsPMT pmt, bool from_create )
 		{
