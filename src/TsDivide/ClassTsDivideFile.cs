@@ -91,7 +91,7 @@ namespace TsDivide
                             //  問題が無いレベル
 
                             shuffle_level = SHUFFLE_LEVEL.Lv0_OK;
-                            int tot_sec = reader.getFullSec();
+                            int full_sec = reader.getFullSec();
 
                             // A different service-ID list at the start and at the end means the
                             // programme changed inside the file.
@@ -101,7 +101,7 @@ namespace TsDivide
                                 // A service change combined with a TOT at only one end, or no
                                 // valid total time, is the highest risk.
                                 if ((reader.hasEndTOT() != reader.hasStartTOT())
-                                    || tot_sec < 0)
+                                    || full_sec < 0)
                                 {
                                     shuffle_level = SHUFFLE_LEVEL.Lv5_PAT_CHANGE_AND_NOTIME;
                                 }
@@ -133,8 +133,8 @@ namespace TsDivide
                                     // Broadcast-time span and PCR length must agree within 60
                                     // seconds. For example, a TOT span of 3700 s against 3600 s of
                                     // PCR is a paradox.
-                                    if (ts.TotalSeconds > tot_sec + 60
-                                        || ts.TotalSeconds < tot_sec - 60)
+                                    if (ts.TotalSeconds > full_sec + 60
+                                        || ts.TotalSeconds < full_sec - 60)
                                     {
                                         //１分以上の差がある？
                                         shuffle_level = SHUFFLE_LEVEL.Lv9_TIME_PARADOX;
@@ -678,8 +678,7 @@ namespace TsDivide
 
         internal string getNowService()
         {
-            Hashtable hshTail = getPat().ServiceList;
-            return hashKey2string(hshTail);
+            return hashKey2string(getPat().ServiceList);
         }
 
         /// <summary>
@@ -729,8 +728,7 @@ namespace TsDivide
         {
             if (sender != null)
             {
-                TsFileDivideWriter divWriter = (TsFileDivideWriter)sender;
-                divWriter.setDivideRule(DivideService, DividePcr, DivideTot);
+                ((TsFileDivideWriter)sender).setDivideRule(DivideService, DividePcr, DivideTot);
             }
 
         }

@@ -1119,7 +1119,7 @@ namespace tsfile2u
 
                     if (ret == 0)
                     {
-                        ret = (long)(getFileLength() * sec / getFullSec());
+                        ret = getFileLength() * sec / getFullSec();
                     }
                 }
                 return ret;
