@@ -6,7 +6,7 @@ using Xunit;
 namespace TsDivide.Tests
 {
     /// <summary>
-    /// Job 2: the row that ClassTsDivideFile gives an added file.
+    /// The row that ClassTsDivideFile gives an added file.
     /// </summary>
     public class AnalyzeTests : IDisposable
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace TsDivide.Tests
 {
     /// <summary>
-    /// Job 7: TsDivideReader and TsFileDivideWriter joined as MainForm.divideFile joins them.
+    /// TsDivideReader and TsFileDivideWriter joined as MainForm.divideFile joins them.
     /// </summary>
     public class DivideTests : IDisposable
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace TsDivide.Tests
 {
     /// <summary>
-    /// Jobs 1 and 9: what saveIni writes, loadIni reads back on the next start.
+    /// What saveIni writes, loadIni reads back on the next start.
     /// </summary>
     public class IniFileHandlerTests : IDisposable
     {
